@@ -27,8 +27,7 @@ namespace Atom.Web
 			this.browser = browser;
 
 			// The form's fields are taken from the elements that follow the form node rather than
-			// from its children, so the query covers every field after the form tag, including
-			// fields belonging to later forms.
+			// from its children, up to the next form tag.
 			HtmlNodeCollection siblings = node.SelectNodes("following-sibling::*");
 			childNodes = siblings == null
 							 ? new List<HtmlNode>()
@@ -36,9 +35,8 @@ namespace Atom.Web
 							                                             	{
 							                                             		nodes.AddRange(HtmlUtilities.GetChildNodes(n));
 							                                             		return nodes;
-							                                             	});
-			// The query is built once here. Later Mark calls change only the node attributes, so
-			// ticking a box after construction does not add it to Query.
+							                                             	}).TakeWhile(n => n.Name != "form").ToList();
+			// The query is built once here; the Mark methods update its checkbox and radio entries.
 			query = CreateQuery();
 		}
 
@@ -65,18 +63,16 @@ namespace Atom.Web
 						}
 						if (action.StartsWith("/"))
 						{
-							return new Uri(url.Scheme + "://" + url.Host + action);
+							return new Uri(url.Scheme + "://" + url.Authority + action);
 						}
 						// A relative action is appended after the last slash of the page path, so
-						// "go" on /a/b.html becomes /a/go. Dot segments and the port are not
-						// handled.
-						return new Uri(url.Scheme + "://" + url.Host +
+						// "go" on /a/b.html becomes /a/go.
+						return new Uri(url.Scheme + "://" + url.Authority +
 									   url.AbsolutePath.Substring(0,
 																  url.AbsolutePath.LastIndexOf('/') + 1) + action);
 					}
-					// When there is no action attribute, the form submits to the browser's current
-					// URL, which can differ from the URL the form was read from.
-					return browser.Url;
+					// When there is no action attribute, the form submits to the URL it was read from.
+					return url;
 				}
 				catch (UriFormatException)
 				{
@@ -219,11 +215,11 @@ namespace Atom.Web
 					{
 						continue;
 					}
-					// The selected option is matched only when its attribute is literally
-					// selected="selected". Otherwise the first option with a value is used, and a
-					// select with no such option sends an empty value.
+					// The option that carries the selected attribute is used. Otherwise the first
+					// option with a value is used, and a select with no such option sends an empty
+					// value.
 					HtmlNode selectedOptionNode =
-						child.SelectSingleNode("child::option[@selected=\"selected\"]");
+						child.SelectSingleNode("child::option[@selected]");
 					if (selectedOptionNode == null)
 					{
 						selectedOptionNode = child.SelectSingleNode("child::option[@value]");
@@ -239,6 +235,32 @@ namespace Atom.Web
 			}
 
 			return q;
+		}
+
+		/// <exclude/>
+		private void UpdateQuery()
+		{
+			// Checkbox and radio entries are read again from the nodes; the caller's other entries
+			// stay.
+			NameValueCollection marked = CreateQuery();
+			var names = new List<string>();
+			foreach (HtmlNode child in childNodes)
+			{
+				HtmlAttribute type = child.Attributes["type"];
+				HtmlAttribute name = child.Attributes["name"];
+				if (child.Name == "input" && type != null && name != null && (type.Value == "checkbox" || type.Value == "radio") && !names.Contains(name.Value))
+				{
+					names.Add(name.Value);
+					query.Remove(name.Value);
+				}
+			}
+			foreach (string name in names)
+			{
+				foreach (string value in marked.GetValues(name) ?? new string[0])
+				{
+					query.Add(name, value);
+				}
+			}
 		}
 
 		/// <summary>
@@ -261,6 +283,7 @@ namespace Atom.Web
 						if (i == checkBoxPosition)
 						{
 							child.SetAttributeValue("checked", "checked");
+							UpdateQuery();
 							return true;
 						}
 						if (i > checkBoxPosition)
@@ -290,6 +313,7 @@ namespace Atom.Web
 					if (type != null && type.Value == "checkbox" && name != null && name.Value == checkBoxName)
 					{
 						child.SetAttributeValue("checked", "checked");
+						UpdateQuery();
 						return true;
 					}
 				}
@@ -302,7 +326,7 @@ namespace Atom.Web
 		/// </summary>
 		/// <param name="radioButtonGroupPosition">The radio button group index, zero indexed.</param>
 		/// <param name="radioButtonPosition">The radio button inside the group to select, zero indexed.</param>
-		/// <returns>Always returns false.</returns>
+		/// <returns>Returns true if a radio button was checked, false otherwise.</returns>
 		public bool MarkRadioButton(int radioButtonGroupPosition, int radioButtonPosition)
 		{
 			// Starts at -1 so the first radio name seen becomes group 0. A group is a run of
@@ -312,6 +336,7 @@ namespace Atom.Web
 			var buttonCounter = 0;
 			string currentName = null;
 
+			var marked = false;
 			foreach (HtmlNode child in childNodes)
 			{
 				if (child.Name != "input")
@@ -341,6 +366,7 @@ namespace Atom.Web
 					if (buttonCounter == radioButtonPosition)
 					{
 						child.SetAttributeValue("checked", "checked");
+						marked = true;
 					}
 					buttonCounter++;
 				}
@@ -350,7 +376,8 @@ namespace Atom.Web
 				}
 			}
 
-			return false;
+			UpdateQuery();
+			return marked;
 		}
 
 		/// <summary>
@@ -358,12 +385,13 @@ namespace Atom.Web
 		/// </summary>
 		/// <param name="radioButtonGroupPosition">The radio button group index, zero indexed.</param>
 		/// <param name="radioButtonValue">The value attribute of the radio button in the group to be check, case sensitive.</param>
-		/// <returns>Always returns false.</returns>
+		/// <returns>Returns true if a radio button was checked, false otherwise.</returns>
 		public bool MarkRadioButton(int radioButtonGroupPosition, string radioButtonValue)
 		{
 			var groupCounter = -1;
 			string currentName = null;
 
+			var marked = false;
 			foreach (HtmlNode child in childNodes)
 			{
 				if (child.Name != "input")
@@ -397,6 +425,7 @@ namespace Atom.Web
 						(valueAttribute != null && valueAttribute.Value == radioButtonValue))
 					{
 						child.SetAttributeValue("checked", "checked");
+						marked = true;
 					}
 				}
 				else if (groupCounter > radioButtonGroupPosition)
@@ -405,7 +434,8 @@ namespace Atom.Web
 				}
 			}
 
-			return false;
+			UpdateQuery();
+			return marked;
 		}
 
 		/// <summary>
@@ -413,10 +443,11 @@ namespace Atom.Web
 		/// </summary>
 		/// <param name="radioButtonName">The name of the radio button group, case sensitive.</param>
 		/// <param name="radioButtonPosition">The radio button inside the group to be check, zero indexed.</param>
-		/// <returns>Always returns false.</returns>
+		/// <returns>Returns true if a radio button was checked, false otherwise.</returns>
 		public bool MarkRadioButton(string radioButtonName, int radioButtonPosition)
 		{
 			var buttonCounter = 0;
+			var marked = false;
 			foreach (HtmlNode child in childNodes)
 			{
 				if (child.Name != "input")
@@ -438,11 +469,13 @@ namespace Atom.Web
 				if (buttonCounter == radioButtonPosition)
 				{
 					child.SetAttributeValue("checked", "checked");
+					marked = true;
 				}
 				buttonCounter++;
 			}
 
-			return false;
+			UpdateQuery();
+			return marked;
 		}
 
 		/// <summary>
@@ -450,9 +483,10 @@ namespace Atom.Web
 		/// </summary>
 		/// <param name="radioButtonName">The name of the radio button group, case sensitive.</param>
 		/// <param name="radioButtonValue">The value attribute of the radio button in the group to be check, case sensitive.</param>
-		/// <returns>Always returns false.</returns>
+		/// <returns>Returns true if a radio button was checked, false otherwise.</returns>
 		public bool MarkRadioButton(string radioButtonName, string radioButtonValue)
 		{
+			var marked = false;
 			foreach (HtmlNode child in childNodes)
 			{
 				if (child.Name != "input")
@@ -474,10 +508,12 @@ namespace Atom.Web
 					(valueAttribute != null && valueAttribute.Value == radioButtonValue))
 				{
 					child.SetAttributeValue("checked", "checked");
+					marked = true;
 				}
 			}
 
-			return false;
+			UpdateQuery();
+			return marked;
 		}
 
 		/// <summary>
@@ -558,10 +594,9 @@ namespace Atom.Web
 					value = valueAttribute.Value;
 				}
 
-				// The button is matched by its value attribute, not its name attribute. Every
-				// matching button is added, and the loop does not stop at the first match.
+				// The button is matched by its name attribute; only the first match is added.
 				if (type == null || name == null || string.IsNullOrEmpty(name.Value) || type.Value != "submit" ||
-					value != buttonName)
+					name.Value != buttonName)
 				{
 					continue;
 				}
@@ -571,6 +606,7 @@ namespace Atom.Web
 					value = "Submit";
 				}
 				query.Add(HttpUtility.HtmlDecode(name.Value), HttpUtility.HtmlDecode(value));
+				break;
 			}
 			SubmitToBrowser();
 		}

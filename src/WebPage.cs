@@ -20,6 +20,9 @@ namespace Atom.Web
         {
             this.html = html;
 
+            // Form reads its fields from the elements after the form tag, so the parser must
+            // treat form as an empty element rather than as a container.
+            HtmlNode.ElementsFlags["form"] = HtmlElementFlag.CanOverlap | HtmlElementFlag.Empty;
             document = new HtmlDocument();
             document.LoadHtml(html);
 
