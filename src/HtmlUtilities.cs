@@ -43,9 +43,9 @@ namespace Atom.Web
                 return null;
             }
 
-            // The lazy pattern removes each tag on its own; '.' doesn't match newlines, so a tag
-            // split across lines stays in place.
-            var removeTags = new Regex("<.*?>", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
+            // The lazy pattern removes each tag on its own; '.' also matches newlines, so a tag
+            // split across lines is removed too.
+            var removeTags = new Regex("<.*?>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
             return removeTags.Replace(html, string.Empty);
         }

@@ -556,9 +556,11 @@ namespace Atom.Web
             // Data was available, add it and read the next part.
             if (read > 0)
             {
-                // Decoding each 1024-byte chunk on its own can split a multi-byte UTF-8 character
-                // across chunks.
-                state.Data.Append(Encoding.UTF8.GetString(state.ReadBuffer, 0, read));
+                // One decoder for all chunks keeps a multi-byte UTF-8 character that is split
+                // across chunks whole.
+                var chars = new char[state.Decoder.GetCharCount(state.ReadBuffer, 0, read)];
+                state.Decoder.GetChars(state.ReadBuffer, 0, read, chars, 0);
+                state.Data.Append(chars);
                 responseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallBack, state);
             }
             else
@@ -629,9 +631,12 @@ namespace Atom.Web
                 // A 1024-byte buffer is reused for every chunk read by ReadResponseCallBack.
                 ReadBuffer = new Byte[1024];
                 Data = new StringBuilder();
+                Decoder = Encoding.UTF8.GetDecoder();
             }
 
             public StringBuilder Data { get; set; }
+
+            public Decoder Decoder { get; set; }
 
             public string QueryString { get; set; }
 
@@ -655,9 +660,20 @@ namespace Atom.Web
             var state = (RequestState)result.AsyncState;
             var request = state.Request;
 
-            // EndGetResponse throws on HTTP errors; nothing catches it, so NavigateCompleted is
-            // not raised then.
-            state.Response = (HttpWebResponse)request.EndGetResponse(result);
+            // EndGetResponse throws on HTTP errors; NavigateCompleted then carries the error.
+            try
+            {
+                state.Response = (HttpWebResponse)request.EndGetResponse(result);
+            }
+            catch (WebException exception)
+            {
+                var handler = NavigateCompleted;
+                if (handler != null)
+                {
+                    handler(this, new NavigateCompletedEventArgs(exception, false, state.UserState, null));
+                }
+                return;
+            }
             state.ResponseStream = state.Response.GetResponseStream();
 
             state.ResponseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallBack, state);

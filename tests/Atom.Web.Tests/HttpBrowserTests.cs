@@ -64,7 +64,7 @@ namespace Atom.Web.Tests
 		}
 
 		[Fact]
-		public void NavigateAsyncRaisesNavigateCompletedWithPageAndUserState()
+		public void NavigateAsyncRaisesNavigateCompletedWithPageOrErrorAndUserState()
 		{
 			var browser = new HttpBrowser();
 
@@ -76,6 +76,15 @@ namespace Atom.Web.Tests
 			var post = Await(browser, () => browser.NavigateAsync(server.Url("/echo/async"), new NameValueCollection { { "k", "é" } }, FormMethod.Post, 42));
 			Assert.Equal(42, post.UserState);
 			Assert.EndsWith("\nk=%c3%a9\n</pre></body></html>", post.ResponseInfo.Page.HtmlDecoded);
+
+			string split = new string('a', 1023) + new string('é', 10);
+			var whole = Await(browser, () => browser.NavigateAsync(server.Serve("split.html", split)));
+			Assert.Equal(split, whole.ResponseInfo.Page.Html);
+
+			var missing = Await(browser, () => browser.NavigateAsync(server.Url("/missing.html"), "lost"));
+			Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Assert.IsType<WebException>(missing.Error).Response).StatusCode);
+			Assert.Equal("lost", missing.UserState);
+			Assert.Null(missing.ResponseInfo);
 		}
 
 		[Fact]
