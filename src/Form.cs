@@ -55,9 +55,9 @@ namespace Atom.Web
 						// The action attribute is HTML-decoded so that entities such as &amp; in a
 						// query string become literal characters before the Uri is built.
 						string action = HttpUtility.HtmlDecode(node.Attributes["action"].Value);
-						// Any action containing "//" is treated as absolute. An action with a
-						// query value like "?next=//x" also takes this branch.
-						if (action.Contains("//"))
+						// An action containing "//" before its query string or fragment is treated as
+						// absolute, so a query value like "?next=//x" stays relative.
+						if (action.Split('?', '#')[0].Contains("//"))
 						{
 							return new Uri(action);
 						}
@@ -65,11 +65,9 @@ namespace Atom.Web
 						{
 							return new Uri(url.Scheme + "://" + url.Authority + action);
 						}
-						// A relative action is appended after the last slash of the page path, so
-						// "go" on /a/b.html becomes /a/go.
-						return new Uri(url.Scheme + "://" + url.Authority +
-									   url.AbsolutePath.Substring(0,
-																  url.AbsolutePath.LastIndexOf('/') + 1) + action);
+						// A relative action is resolved against the page url, so "go" on /a/b.html
+						// becomes /a/go, and an empty action or one of only "?q" keeps the page.
+						return new Uri(url, action);
 					}
 					// When there is no action attribute, the form submits to the URL it was read from.
 					return url;
@@ -215,9 +213,9 @@ namespace Atom.Web
 					{
 						continue;
 					}
-					// The option that carries the selected attribute is used. Otherwise the first
-					// option with a value is used, and a select with no such option sends an empty
-					// value.
+					// The option that carries the selected attribute is used, and its text when it has
+					// no value attribute. Otherwise the first option with a value is used, and a select
+					// with no such option sends an empty value.
 					HtmlNode selectedOptionNode =
 						child.SelectSingleNode("child::option[@selected]");
 					if (selectedOptionNode == null)
@@ -230,7 +228,16 @@ namespace Atom.Web
 					}
 					else
 						q.Add(HttpUtility.HtmlDecode(nameAttribute.Value),
-							 HttpUtility.HtmlDecode(selectedOptionNode.Attributes["value"].Value));
+							 HttpUtility.HtmlDecode(selectedOptionNode.Attributes["value"] != null ? selectedOptionNode.Attributes["value"].Value : selectedOptionNode.InnerText.Trim()));
+				}
+				else if (child.Name == "textarea")
+				{
+					// A named textarea sends its text.
+					HtmlAttribute nameAttribute = child.Attributes["name"];
+					if (nameAttribute != null && !string.IsNullOrEmpty(nameAttribute.Value))
+					{
+						q.Add(HttpUtility.HtmlDecode(nameAttribute.Value), HttpUtility.HtmlDecode(child.InnerText));
+					}
 				}
 			}
 

@@ -30,14 +30,14 @@ namespace Atom.Web
 			CreateMimeLookup();
 			try
 			{
-				RegistryKey contentTypeKey =
+				using RegistryKey contentTypeKey =
 					Registry.ClassesRoot.OpenSubKey("MIME\\Database\\Content Type");
 				extension = extension.ToLower(CultureInfo.InvariantCulture);
 				// Scans every registered content type. When several types share the extension, the
 				// last one found wins.
 				foreach (string contentType in contentTypeKey.GetSubKeyNames())
 				{
-					RegistryKey subKey = contentTypeKey.OpenSubKey(contentType);
+					using RegistryKey subKey = contentTypeKey.OpenSubKey(contentType);
 					// A subkey without an Extension value yields null, which never equals the
 					// lowercase extension.
 					var registryExtension = (string) subKey.GetValue("Extension");

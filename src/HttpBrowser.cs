@@ -86,7 +86,7 @@ namespace Atom.Web
 
             foreach (string key in query.Keys)
             {
-                foreach (string value in query.GetValues(key))
+                foreach (string value in query.GetValues(key) ?? new string[0])
                 {
                     buffer.Append(HttpUtility.UrlEncode(key));
                     buffer.Append("=");
@@ -215,7 +215,7 @@ namespace Atom.Web
                 {
                     foreach (string key in query.Keys)
                     {
-                        foreach (string value in query.GetValues(key))
+                        foreach (string value in query.GetValues(key) ?? new string[0])
                         {
                             // Each value of a key becomes its own form-data part, so repeated keys
                             // are sent as repeated fields.
@@ -291,8 +291,11 @@ namespace Atom.Web
                 }
                 else
                 {
-                    // Remove the last "\r\n".
-                    buffer.Length -= 2;
+                    // Remove the last "\r\n"; with no fields there is none.
+                    if (buffer.Length > 0)
+                    {
+                        buffer.Length -= 2;
+                    }
 
                     // Write the headers to the stream.
                     var headerBytes = Encoding.UTF8.GetBytes(buffer.ToString());
@@ -556,8 +559,8 @@ namespace Atom.Web
             // Data was available, add it and read the next part.
             if (read > 0)
             {
-                // One decoder for all chunks keeps a multi-byte UTF-8 character that is split
-                // across chunks whole.
+                // One decoder for all chunks keeps a multi-byte character that is split across
+                // chunks whole.
                 var chars = new char[state.Decoder.GetCharCount(state.ReadBuffer, 0, read)];
                 state.Decoder.GetChars(state.ReadBuffer, 0, read, chars, 0);
                 state.Data.Append(chars);
@@ -673,6 +676,13 @@ namespace Atom.Web
                     handler(this, new NavigateCompletedEventArgs(exception, false, state.UserState, null));
                 }
                 return;
+            }
+            // As in ResponseInfo, the charset of the Content-Type header chooses the decoder; no
+            // charset keeps UTF-8.
+            string charset = state.Response.ContentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? state.Response.CharacterSet.Trim() : string.Empty;
+            if (charset.Length > 0)
+            {
+                state.Decoder = (CodePagesEncodingProvider.Instance.GetEncoding(charset) ?? Encoding.GetEncoding(charset)).GetDecoder();
             }
             state.ResponseStream = state.Response.GetResponseStream();
 

@@ -70,15 +70,15 @@ namespace Atom.Web
 			{
 				using (Stream stream = response.GetResponseStream())
 				{
-					// The Content-Encoding header, not the charset, chooses the reader's text
-					// encoding. An empty header means UTF-8. A value such as "gzip" is not a text
-					// encoding name, so Encoding.GetEncoding would throw.
-					string encoding = response.ContentEncoding.Trim();
+					// The charset of the Content-Type header chooses the reader's text encoding; no
+					// charset means UTF-8. Code pages such as windows-1252 come from
+					// CodePagesEncodingProvider.
+					string encoding = response.ContentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? response.CharacterSet.Trim() : string.Empty;
 					if (encoding.Length == 0)
 					{
 						encoding = "utf-8";
 					}
-					using (var reader = new StreamReader(stream, Encoding.GetEncoding(encoding)))
+					using (var reader = new StreamReader(stream, CodePagesEncodingProvider.Instance.GetEncoding(encoding) ?? Encoding.GetEncoding(encoding)))
 					{
 						page = new WebPage(reader.ReadToEnd(), browser, responseUri);
 					}

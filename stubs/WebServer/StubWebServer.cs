@@ -1,6 +1,7 @@
 // A stand-in for the web sites that Atom.Web browses, not part of the library: a small web
 // server over HttpListener for the tests (run in-process) and the README's example. It serves
-// the files under a root folder, echoes each request to /echo... and redirects /redirect?to=PATH.
+// the files under a root folder (with the Content-Type given by ?type=, if any), echoes each
+// request to /echo... and redirects /redirect?to=PATH.
 using System;
 using System.IO;
 using System.Net;
@@ -103,7 +104,8 @@ namespace Atom.Web.Stubs
 					response.StatusCode = 404;
 					return;
 				}
-				Write(response, file.EndsWith(".html") ? "text/html; charset=utf-8" : "application/octet-stream", File.ReadAllBytes(file));
+				// ?type=... sets the Content-Type, so a test can serve a page in another charset.
+				Write(response, request.QueryString["type"] ?? (file.EndsWith(".html") ? "text/html; charset=utf-8" : "application/octet-stream"), File.ReadAllBytes(file));
 			}
 		}
 

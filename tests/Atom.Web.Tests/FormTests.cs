@@ -42,7 +42,11 @@ namespace Atom.Web.Tests
 <input type=""file"" name=""file"">
 <input type=""submit"" name=""send"" value=""Upload"">
 </form>
-<form name=""bare"" method=""post""><input name=""z"" value=""1""></form>
+<form name=""bare"" method=""post""><input name=""z"" value=""1"">
+<select name=""pick""><option>One</option><option selected> Two &amp; 3 </option></select>
+<textarea name=""note"">a &amp; <b>b</b></textarea></form>
+<form name=""next"" action=""echo/next?to=//x""></form>
+<form name=""self"" action=""""></form>
 </body></html>");
 		}
 
@@ -64,7 +68,7 @@ namespace Atom.Web.Tests
 			WebPage page = Open(browser);
 			browser.Navigate(server.Url("/echo/elsewhere"));
 
-			Assert.Equal(4, page.Forms.Count);
+			Assert.Equal(6, page.Forms.Count);
 			Assert.Same(page.Forms[0], page.Forms["login"]);
 			Assert.Same(page.Forms[1], page.Forms["search"]);
 			Assert.Null(page.Forms["missing"]);
@@ -74,6 +78,8 @@ namespace Atom.Web.Tests
 			Assert.Equal(server.Url("/echo/search"), search.Action);
 			Assert.Equal(server.Url("/echo/upload"), upload.Action);
 			Assert.Equal(formsUrl, bare.Action);
+			Assert.Equal(server.Url("/echo/next?to=//x"), page.Forms["next"].Action);
+			Assert.Equal(formsUrl, page.Forms["self"].Action);
 			Assert.Equal(FormMethod.Post, login.Method);
 			Assert.Equal(FormMethod.Get, search.Method);
 			Assert.Equal(FormEncodingType.Multipart, upload.EncodingType);
@@ -84,6 +90,7 @@ namespace Atom.Web.Tests
 			Assert.Equal("user=bob&pass=secret&token=a&b&plain=p&color=red&size=m&map.x=0&map.y=0&lang=fr", Pairs(login.Query));
 			Assert.Equal("q=atom", Pairs(search.Query));
 			Assert.Equal("title=", Pairs(upload.Query));
+			Assert.Equal("z=1&pick=Two & 3&note=a & <b>b</b>", Pairs(bare.Query));
 		}
 
 		[Fact]

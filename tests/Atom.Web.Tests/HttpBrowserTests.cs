@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -43,6 +44,12 @@ namespace Atom.Web.Tests
 			Assert.Equal(HttpStatusCode.OK, browser.ResponseInfo.StatusCode);
 			Assert.Equal("text/html; charset=utf-8", browser.ResponseInfo.ContentType);
 
+			File.WriteAllBytes(Path.Combine(server.Root, "cp1252.html"), CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes("café €"));
+			browser.Navigate(server.Url("/cp1252.html?type=text/html;%20charset=windows-1252"));
+			Assert.Equal("café €", browser.Page.Html);
+			browser.Navigate(server.Serve("utf8.html", "café") + "?type=text/html");
+			Assert.Equal("café", browser.Page.Html);
+
 			browser.Navigate(server.Url("/echo/first"));
 			string cookie = browser.ResponseInfo.Cookies["echo"].Value;
 			browser.Navigate(server.Url("/echo/second"));
@@ -80,6 +87,10 @@ namespace Atom.Web.Tests
 			string split = new string('a', 1023) + new string('é', 10);
 			var whole = Await(browser, () => browser.NavigateAsync(server.Serve("split.html", split)));
 			Assert.Equal(split, whole.ResponseInfo.Page.Html);
+
+			File.WriteAllBytes(Path.Combine(server.Root, "cp1252.html"), CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes("café €"));
+			var latin = Await(browser, () => browser.NavigateAsync(server.Url("/cp1252.html?type=text/html;%20charset=windows-1252")));
+			Assert.Equal("café €", latin.ResponseInfo.Page.Html);
 
 			var missing = Await(browser, () => browser.NavigateAsync(server.Url("/missing.html"), "lost"));
 			Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Assert.IsType<WebException>(missing.Error).Response).StatusCode);
