@@ -634,7 +634,6 @@ namespace Atom.Web
                 // A 1024-byte buffer is reused for every chunk read by ReadResponseCallBack.
                 ReadBuffer = new Byte[1024];
                 Data = new StringBuilder();
-                Decoder = Encoding.UTF8.GetDecoder();
             }
 
             public StringBuilder Data { get; set; }
@@ -677,13 +676,8 @@ namespace Atom.Web
                 }
                 return;
             }
-            // As in ResponseInfo, the charset of the Content-Type header chooses the decoder; no
-            // charset keeps UTF-8.
-            string charset = state.Response.ContentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? state.Response.CharacterSet.Trim() : string.Empty;
-            if (charset.Length > 0)
-            {
-                state.Decoder = (CodePagesEncodingProvider.Instance.GetEncoding(charset) ?? Encoding.GetEncoding(charset)).GetDecoder();
-            }
+            // The response's charset chooses the decoder, as it does for a synchronous page.
+            state.Decoder = ResponseInfo.GetTextEncoding(state.Response).GetDecoder();
             state.ResponseStream = state.Response.GetResponseStream();
 
             state.ResponseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallBack, state);

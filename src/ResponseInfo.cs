@@ -70,15 +70,7 @@ namespace Atom.Web
 			{
 				using (Stream stream = response.GetResponseStream())
 				{
-					// The charset of the Content-Type header chooses the reader's text encoding; no
-					// charset means UTF-8. Code pages such as windows-1252 come from
-					// CodePagesEncodingProvider.
-					string encoding = response.ContentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? response.CharacterSet.Trim() : string.Empty;
-					if (encoding.Length == 0)
-					{
-						encoding = "utf-8";
-					}
-					using (var reader = new StreamReader(stream, CodePagesEncodingProvider.Instance.GetEncoding(encoding) ?? Encoding.GetEncoding(encoding)))
+					using (var reader = new StreamReader(stream, GetTextEncoding(response)))
 					{
 						page = new WebPage(reader.ReadToEnd(), browser, responseUri);
 					}
@@ -89,6 +81,20 @@ namespace Atom.Web
 			// The response is closed here in both branches. Callers must not read from it
 			// afterwards.
 			response.Close();
+		}
+
+		/// <summary>
+		/// The charset of the Content-Type header chooses the text encoding; no charset means UTF-8.
+		/// Code pages such as windows-1252 come from CodePagesEncodingProvider.
+		/// </summary>
+		internal static Encoding GetTextEncoding(HttpWebResponse response)
+		{
+			string encoding = response.ContentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0 ? response.CharacterSet.Trim() : string.Empty;
+			if (encoding.Length == 0)
+			{
+				encoding = "utf-8";
+			}
+			return CodePagesEncodingProvider.Instance.GetEncoding(encoding) ?? Encoding.GetEncoding(encoding);
 		}
 
 		/// <summary>
