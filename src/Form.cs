@@ -157,12 +157,12 @@ namespace Atom.Web
 				if (child.Name == "input")
 				{
 					HtmlAttribute type = child.Attributes["type"];
-					HtmlAttribute value = child.Attributes["value"];
+					HtmlAttribute valueAttribute = child.Attributes["value"];
 					HtmlAttribute nameAttribute = child.Attributes["name"];
-					string valueValue = string.Empty;
-					if (value != null)
+					string value = string.Empty;
+					if (valueAttribute != null)
 					{
-						valueValue = HttpUtility.HtmlDecode(value.Value);
+						value = HttpUtility.HtmlDecode(valueAttribute.Value);
 					}
 
 					if (nameAttribute != null && !string.IsNullOrEmpty(nameAttribute.Value))
@@ -175,18 +175,18 @@ namespace Atom.Web
 						{
 							if (type.Value == "text" || type.Value == "password" || type.Value == "hidden")
 							{
-								q.Add(nameAttribute.Value, valueValue);
+								q.Add(nameAttribute.Value, value);
 							}
 							else if (type.Value == "checkbox" || type.Value == "radio")
 							{
 								// Only checked boxes and radios are sent. A checked one with no
 								// value attribute sends "on".
-								var checkeda = child.Attributes["checked"];
-								if (checkeda != null && value != null)
+								var checkedAttribute = child.Attributes["checked"];
+								if (checkedAttribute != null && valueAttribute != null)
 								{
-									q.Add(nameAttribute.Value, valueValue);
+									q.Add(nameAttribute.Value, value);
 								}
-								else if (checkeda != null)
+								else if (checkedAttribute != null)
 								{
 									q.Add(nameAttribute.Value, "on");
 								}
@@ -202,7 +202,7 @@ namespace Atom.Web
 						else
 						{
 							// An input with no type attribute is treated as a text input.
-							q.Add(nameAttribute.Value, valueValue);
+							q.Add(nameAttribute.Value, value);
 						}
 					}
 				}
