@@ -304,9 +304,9 @@ namespace Atom.Web
                 }
 
                 // Add the footer.
-                var footerbytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-                requestData.Write(footerbytes, 0, footerbytes.Length);
-                contentLength += footerbytes.Length;
+                var footerBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                requestData.Write(footerBytes, 0, footerBytes.Length);
+                contentLength += footerBytes.Length;
 
                 // ContentLength must equal the bytes written below, or the request fails.
                 request.ContentLength = contentLength;
@@ -544,7 +544,7 @@ namespace Atom.Web
         }
 
         // This is the final call-back, it will at the end of this method close the stream and request.
-        private void ReadResponseCallBack(IAsyncResult result)
+        private void ReadResponseCallback(IAsyncResult result)
         {
             // Cast the user state back.
             var state = (RequestState)result.AsyncState;
@@ -564,7 +564,7 @@ namespace Atom.Web
                 var chars = new char[state.Decoder.GetCharCount(state.ReadBuffer, 0, read)];
                 state.Decoder.GetChars(state.ReadBuffer, 0, read, chars, 0);
                 state.Data.Append(chars);
-                responseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallBack, state);
+                responseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallback, state);
             }
             else
             {
@@ -631,7 +631,7 @@ namespace Atom.Web
         {
             public RequestState()
             {
-                // A 1024-byte buffer is reused for every chunk read by ReadResponseCallBack.
+                // A 1024-byte buffer is reused for every chunk read by ReadResponseCallback.
                 ReadBuffer = new Byte[1024];
                 Data = new StringBuilder();
             }
@@ -660,12 +660,11 @@ namespace Atom.Web
         private void ResponseCallback(IAsyncResult result)
         {
             var state = (RequestState)result.AsyncState;
-            var request = state.Request;
 
             // EndGetResponse throws on HTTP errors; NavigateCompleted then carries the error.
             try
             {
-                state.Response = (HttpWebResponse)request.EndGetResponse(result);
+                state.Response = (HttpWebResponse)state.Request.EndGetResponse(result);
             }
             catch (WebException exception)
             {
@@ -680,7 +679,7 @@ namespace Atom.Web
             state.Decoder = ResponseInfo.GetTextEncoding(state.Response).GetDecoder();
             state.ResponseStream = state.Response.GetResponseStream();
 
-            state.ResponseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallBack, state);
+            state.ResponseStream.BeginRead(state.ReadBuffer, 0, state.ReadBuffer.Length, ReadResponseCallback, state);
         }
 
         private void WriteRequestCallback(IAsyncResult result)
