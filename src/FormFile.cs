@@ -32,7 +32,6 @@ namespace Atom.Web
 			{
 				using RegistryKey contentTypeKey =
 					Registry.ClassesRoot.OpenSubKey("MIME\\Database\\Content Type");
-				extension = extension.ToLower(CultureInfo.InvariantCulture);
 				// Scans every registered content type. When several types share the extension, the
 				// last one found wins.
 				foreach (string contentType in contentTypeKey.GetSubKeyNames())
